@@ -13,7 +13,6 @@ using log4net;
 using System.Windows.Forms;
 using System.ServiceModel;
 using System.Xml.Serialization;
-using BribeRo.utils;
 
 namespace ElveRix
 {

@@ -8,7 +8,7 @@ namespace ElveRix.callbacksubscriptions
 {
     using BribeRo.serviceinterfaces;
     using com.quadaro.commons;
-    using QuadaRoNetworkLibrary.DelegateUtils;
+    using static QuadaRoNetworkLibrary.DelegateUtils;
     using ElveRix.applications;
     using System.ServiceModel;
     /// <summary>

@@ -33,7 +33,7 @@ namespace ElveRix.packageProcess
         #region Constants
         private const int MaxRetries = 5;
 
-        private const string STR_Responsecab="response.cab";
+        private const string STR_Responsecab="response.CAB";
         #endregion
 
         protected PackageDownloader() { }
@@ -435,7 +435,7 @@ namespace ElveRix.packageProcess
                     if (package == null)
                         throw new CriticalException("No package was downloaded " + version.Name);
 
-                    // The package is always written to response.cab, so it replaces any earlier
+                    // The package is always written to response.CAB, so it replaces any earlier
                     // download for this version.
                     string cabName = Path.Combine(version.Directory, STR_Responsecab);
                     if (!Directory.Exists(version.Directory))

@@ -29,11 +29,8 @@ using StrategyNetworkProxy.proxies.commons;
 using ElveRix.utils;
 using System.Threading;
 using QuadaRoNetworkLibrary.EasyLanguage;
-using ElveRix.Synch;
 using com.quadaro.strategynetwork.proxies.subscriptionservice;
 using com.quadaro.strategynetwork.proxies.trialservice;
-using StrategyNetworkProxy.proxies.userservice;
-using com.quadaro.strategynetwork.proxies.userservice;
 using StrategyNetworkProxy.proxies;
 
 namespace ElveRix.subscriptions
@@ -1011,9 +1008,8 @@ namespace ElveRix.subscriptions
 
                 foreach (string directory in directories)
                 {
-                    // Only the last path segment is compared. A backslash is taken as the
-                    // separator.
-                    int index = directory.LastIndexOf('\\');
+                    // Only the last path segment is compared.
+                    int index = directory.LastIndexOf(Path.DirectorySeparatorChar);
 
                     string name = directory.Substring(index + 1);
 

@@ -2,14 +2,9 @@ using System;
 using System.Linq;
 using ElveRix.subscriptions;
 using System.IO;
-using TWSAgent.Agent;
-using TradeStationAgentContracts;
-using BribeRo.strategyinformation;
 using BribeRo.datacontracts.subscriptions;
-using com.tradestation.logging;
-using com.tradestation.commons;
+using com.quadaro.commons;
 using System.Collections.Concurrent;
-using BribeRo.contracts;
 
 namespace ElveRix.utils
 {

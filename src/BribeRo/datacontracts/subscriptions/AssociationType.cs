@@ -1,0 +1,8 @@
+namespace BribeRo.datacontracts.subscriptions
+{
+    public enum AssociationType
+    {
+        InTrial,
+        OutOfTrial
+    }
+}

@@ -1,0 +1,49 @@
+using System;
+using ElveRix.applications;
+using ElveRix.packageProcess;
+
+namespace ElveRix
+{
+    /// <summary>
+    /// The start: opens the three services, sets the operations manager going and shows the user
+    /// what only the user is told, then runs until Enter or the end of input.
+    /// </summary>
+    public class Program
+    {
+        public static void Main(string[] args)
+        {
+            Start();
+            Console.WriteLine("The back end is running. Press Enter to stop.");
+            Console.ReadLine();
+            ServicesLoader.CloseAll();
+        }
+
+        public static OperationsManager Start()
+        {
+            ServicesLoader.Init();
+            OperationsManager manager = new OperationsManager();
+
+            PackageDownloader.Instance.OnDownloadCompleted += delegate
+            {
+                Console.WriteLine("The strategy package downloads have finished.");
+            };
+            manager.scheduler.OnUserPromptError += delegate(string caption, string content, string advancedContent)
+            {
+                Console.WriteLine(caption + ": " + content);
+            };
+            ApplicationSingleton.Instance.OnShowDashboard += delegate(bool visible)
+            {
+                Console.WriteLine(visible ? "Showing the dashboard." : "Hiding the dashboard.");
+            };
+            ApplicationSingleton.Instance.OnShowFreeTrialsEnvNotAllowWarning += delegate(string itemName)
+            {
+                Console.WriteLine("Free trials are not allowed in this environment: " + itemName);
+            };
+            ApplicationSingleton.Instance.OnShowFreeTrialEndingWarning += delegate(string itemName)
+            {
+                Console.WriteLine("Your free trial of " + itemName + " is ending soon.");
+            };
+            return manager;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuadaRoNetworkLibrary
+{
+    public class DelegateUtils
+    {
+        public delegate void NoParameter();
+    }
+}

@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using BribeRo.datacontracts.subscriptions;
+using BribeRo.serviceinterfaces;
+using ElveRix.packageProcess;
+using ElveRix.subscriptions;
+using StrategyNetworkProxy.proxies.subscriptionservice;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("BackEnd")]
+    public class DownloadTests
+    {
+        public static VersionStatus? StatusOf(string itemName)
+        {
+            Item item = ItemSingleton.Instance.getItemByName(itemName);
+            return item == null ? (VersionStatus?)null : item.Versions.Single().StatusValue;
+        }
+
+        [Fact]
+        public void PendingVersionIsDownloadedImportedAndReady()
+        {
+            BackEnd.MakePackage(401, "Alpha4Component");
+            BackEnd.Network.AddSubscription(new Subscription { Name = "Alpha4", Versions = new[] { BackEnd.Version(401, "Alpha4") } });
+            Callbacks callbacks = new Callbacks();
+            IApplicationServer client = BackEnd.Connect<IApplicationServer>(callbacks);
+            client.Subscribe("download-client");
+            try
+            {
+                BackEnd.NewSession();
+                BackEnd.Until(() => StatusOf("Alpha4") == VersionStatus.AVAILABLE_DOWNLOAD, "the download");
+
+                Item item = ItemSingleton.Instance.getItemByName("Alpha4");
+                Assert.Equal("Ready", item.Status);
+                Assert.True(ItemSingleton.Instance.validateComponent("Alpha4Component", 2));
+                Assert.Equal(401, ItemSingleton.Instance.getVersionOfComponent("Alpha4Component", 2).StrategyID);
+                Assert.True(File.Exists(PackageDownloader.GetSampleWorkspaceFullPath(item.Versions.Single())));
+                BackEnd.Until(() => ItemSingleton.Instance.SubscriptionReceived() && callbacks.Has("Processed"), "subscriptions processed");
+            }
+            finally
+            {
+                BackEnd.Network.Revoke("Alpha4");
+                ((ICommunicationObject)client).Abort();
+            }
+        }
+
+        [Fact]
+        public void VersionWithoutPackageEndsInError()
+        {
+            BackEnd.Network.AddSubscription(new Subscription { Name = "Eta8", Versions = new[] { BackEnd.Version(801, "Eta8") } });
+            try
+            {
+                BackEnd.NewSession();
+                BackEnd.Until(() => StatusOf("Eta8") == VersionStatus.ERROR_DOWNLOADING, "the failed download");
+            }
+            finally
+            {
+                BackEnd.Network.Revoke("Eta8");
+            }
+        }
+
+        [Fact]
+        public void ItemStatusFollowsItsVersionWhileThePackageIsPrepared()
+        {
+            BackEnd.MakePackage(901, "Theta9Component");
+            VersionInfo version = BackEnd.Version(901, "Theta9");
+            version.ReasonStatusID = 3;
+            BackEnd.Network.AddSubscription(new Subscription { Name = "Theta9", Versions = new[] { version } });
+            BackEnd.Network.PreparationTime = TimeSpan.FromSeconds(4);
+            try
+            {
+                BackEnd.NewSession();
+                BackEnd.Until(() => ItemSingleton.Instance.getItemByName("Theta9").Status == "Downloading", "Downloading");
+                BackEnd.Until(() => ItemSingleton.Instance.getItemByName("Theta9").Status == "Extended", "Extended");
+                Assert.Equal(VersionStatus.Extended, StatusOf("Theta9"));
+            }
+            finally
+            {
+                BackEnd.Network.PreparationTime = TimeSpan.FromSeconds(2);
+                BackEnd.Network.Revoke("Theta9");
+            }
+        }
+    }
+}
