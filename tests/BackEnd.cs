@@ -10,6 +10,7 @@ using System.Threading;
 using BribeRo.datacontracts.subscriptions;
 using BribeRo.serviceinterfaces;
 using BribeRo.serviceinterfaces.subscriptions;
+using com.quadaro.commons;
 using ElveRix;
 using ElveRix.applications;
 using StrategyNetwork;
@@ -58,8 +59,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Closes the services and the stand-in, stops the scheduler and the client queues, and
-        /// gives the work still under way time to end.
+        /// Closes the services and the stand-in, and stops the scheduler and the client queues.
         /// </summary>
         public static void Stop()
         {
@@ -67,7 +67,6 @@ namespace Tests
             network.Close();
             manager.scheduler.Stop();
             ApplicationSingleton.closing = true;
-            Thread.Sleep(6000);
         }
 
         private static void Start()
@@ -77,6 +76,15 @@ namespace Tests
                 if (manager != null)
                 {
                     return;
+                }
+                foreach (string folder in new[] { ApplicationSettings.getApplicationSetting("DataDirectory"),
+                    ApplicationSettings.getApplicationSetting("InstallDirectory"), "Packages" })
+                {
+                    string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder);
+                    if (Directory.Exists(path))
+                    {
+                        Directory.Delete(path, true);
+                    }
                 }
                 Directory.CreateDirectory(Packages);
                 network = new StrategyNetworkServer(Packages);
@@ -108,6 +116,26 @@ namespace Tests
                 Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out waiting for " + what);
                 Thread.Sleep(100);
             }
+        }
+
+        /// <summary>
+        /// What the program prints on the console while the action runs and for a moment after.
+        /// </summary>
+        public static string Shown(Action action, Func<string, bool> until = null)
+        {
+            TextWriter console = System.Console.Out;
+            StringWriter shown = new StringWriter();
+            System.Console.SetOut(TextWriter.Synchronized(shown));
+            try
+            {
+                action();
+                Until(() => until == null || until(shown.ToString()), "the console line");
+            }
+            finally
+            {
+                System.Console.SetOut(console);
+            }
+            return shown.ToString();
         }
 
         public static VersionInfo Version(int strategyID, string name)

@@ -6,6 +6,8 @@ using BribeRo.datacontracts.subscriptions;
 using BribeRo.serviceinterfaces;
 using ElveRix.packageProcess;
 using ElveRix.subscriptions;
+using QuadaRoNetworkLibrary;
+using QuadaRoNetworkLibrary.EasyLanguage;
 using StrategyNetworkProxy.proxies.subscriptionservice;
 using Xunit;
 
@@ -30,8 +32,8 @@ namespace Tests
             client.Subscribe("download-client");
             try
             {
-                BackEnd.NewSession();
-                BackEnd.Until(() => StatusOf("Alpha4") == VersionStatus.AVAILABLE_DOWNLOAD, "the download");
+                BackEnd.Shown(() => BackEnd.NewSession(), text => text.Contains("The strategy package downloads have finished.")
+                    && StatusOf("Alpha4") == VersionStatus.AVAILABLE_DOWNLOAD);
 
                 Item item = ItemSingleton.Instance.getItemByName("Alpha4");
                 Assert.Equal("Ready", item.Status);
@@ -44,6 +46,32 @@ namespace Tests
             {
                 BackEnd.Network.Revoke("Alpha4");
                 ((ICommunicationObject)client).Abort();
+            }
+        }
+
+        [Fact]
+        public void ComponentMissingFromTheWarehouseIsImportedAgain()
+        {
+            BackEnd.MakePackage(451, "Lambda4Component");
+            VersionInfo version = BackEnd.Version(451, "Lambda4");
+            BackEnd.Network.AddSubscription(new Subscription { Name = "Lambda4", Versions = new[] { version } });
+            string warehouse = Path.Combine(GeneralUtils.GetInstallDirectory(), "Warehouse.xml");
+            try
+            {
+                BackEnd.NewSession();
+                BackEnd.Until(() => StatusOf("Lambda4") == VersionStatus.Ready, "the download");
+                string missing;
+                new Services().SynchronizeStrategyNetworkItemsELIS("<ArrayOfComponent />", out missing, "Components", "whType", "name", true);
+                Assert.DoesNotContain("Lambda4Component", File.ReadAllText(warehouse));
+
+                version.Expiration = version.Expiration.AddDays(1);
+                BackEnd.Manager.scheduler.Execute();
+                BackEnd.Until(() => File.ReadAllText(warehouse).Contains("Lambda4Component") && StatusOf("Lambda4") == VersionStatus.Ready,
+                    "the component imported again");
+            }
+            finally
+            {
+                BackEnd.Network.Revoke("Lambda4");
             }
         }
 

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.ServiceModel;
 using BribeRo.serviceinterfaces;
 using ElveRix;
@@ -34,8 +32,7 @@ namespace Tests
             Callbacks callbacks = new Callbacks();
             IApplicationServer client = BackEnd.Connect<IApplicationServer>(callbacks);
             client.Subscribe("state-client");
-            TextWriter console = Console.Out;
-            StringWriter shown = new StringWriter();
+            string shown;
             try
             {
                 int sessionID = BackEnd.NewSession(client.setSessionID);
@@ -48,15 +45,13 @@ namespace Tests
                 BackEnd.Until(() => callbacks.Has("Session " + sessionID) && callbacks.Has("FeedStatus 2") && callbacks.Has("FeedStatus 0"),
                     "the change callbacks");
 
-                Console.SetOut(shown);
-                client.showFreeTrialEndingWarning("X");
+                shown = BackEnd.Shown(() => client.showFreeTrialEndingWarning("X"));
             }
             finally
             {
-                Console.SetOut(console);
                 ((ICommunicationObject)client).Abort();
             }
-            Assert.Contains("Your free trial of X is ending soon.", shown.ToString());
+            Assert.Contains("Your free trial of X is ending soon.", shown);
         }
     }
 }

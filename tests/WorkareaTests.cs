@@ -32,6 +32,9 @@ namespace Tests
         [Fact]
         public void ChangedELVersionExpiresTheSessionFolders()
         {
+            Callbacks callbacks = new Callbacks();
+            IItemServer client = BackEnd.Connect<IItemServer>(callbacks);
+            client.Subscribe("workarea-client");
             int sessionID = BackEnd.NewSession();
             string folder = DirectoryUtil.getItemDirectory("Session", sessionID, "Kappa7");
             Directory.CreateDirectory(folder);
@@ -47,7 +50,9 @@ namespace Tests
             ItemSingleton.Instance.CheckELWorkarea();
             Assert.False(Directory.Exists(folder));
             Assert.False(ItemSingleton.Instance.IsELWorkareaReady());
+            BackEnd.Until(() => callbacks.Has("Expired"), "ExpireAllItems");
             ItemSingleton.Instance.SetELWorkareaReady();
+            ((ICommunicationObject)client).Abort();
         }
     }
 }

@@ -150,7 +150,7 @@ namespace ElveRix.subscriptions
 
         /// <summary>
         /// Runs under lockkey. It empties the session's items, deletes all of its folders and tells
-        /// the platform to expire every component.
+        /// the platform to expire every component and the clients to expire their items.
         /// </summary>
         internal void ExpireAllItems(int sessionID)
         {
@@ -165,6 +165,8 @@ namespace ElveRix.subscriptions
                 UpdateSubscriptionFolders(sessionID, new Item[0]);
 
                 this.ExpireAll(sessionID);
+
+                this.FireItemsExpired();
             }
         }
 
