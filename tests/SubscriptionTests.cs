@@ -5,6 +5,7 @@ using System.Linq;
 using System.ServiceModel;
 using BribeRo.commonutils;
 using BribeRo.datacontracts.subscriptions;
+using BribeRo.serviceinterfaces;
 using BribeRo.serviceinterfaces.subscriptions;
 using com.quadaro.commons;
 using ElveRix;
@@ -27,9 +28,10 @@ namespace Tests
             Callbacks callbacks = new Callbacks();
             IItemServer client = BackEnd.Connect<IItemServer>(callbacks);
             client.Subscribe("items-client");
+            IApplicationServer application = BackEnd.Connect<IApplicationServer>(callbacks);
             try
             {
-                BackEnd.NewSession();
+                BackEnd.NewSession(application.setSessionID);
                 BackEnd.Until(() => callbacks.Has("ItemAdded Alpha3") && callbacks.Has("ItemAdded Beta3")
                     && callbacks.Has("VersionAdded Alpha3 301") && callbacks.Has("VersionAdded Beta3 302"), "the item callbacks");
 
@@ -45,6 +47,7 @@ namespace Tests
                 BackEnd.Network.Revoke("Alpha3");
                 BackEnd.Network.Revoke("Beta3");
                 ((ICommunicationObject)client).Abort();
+                ((ICommunicationObject)application).Abort();
             }
         }
 

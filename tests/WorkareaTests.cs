@@ -14,14 +14,24 @@ namespace Tests
     public class WorkareaTests
     {
         [Fact]
-        public void LookupStatusAnswersFromTheServedReasonStatuses()
+        public void LookupStatusAnswersFromTheServedReasonStatusesOrTheirStoredCopy()
         {
             IItemServer client = BackEnd.Connect<IItemServer>(new Callbacks());
             try
             {
                 BackEnd.NewSession();
                 Assert.Equal("Suspended", client.LookupStatus(3).Label);
-                Assert.Throws<IndexOutOfRangeException>(() => ItemSingleton.Instance.LookupStatus(999));
+
+                BackEnd.Network.Close();
+                try
+                {
+                    Assert.Throws<IndexOutOfRangeException>(() => ItemSingleton.Instance.LookupStatus(999));
+                    Assert.Equal("Suspended", ItemSingleton.Instance.LookupStatus(3).Label);
+                }
+                finally
+                {
+                    BackEnd.Network.Open();
+                }
             }
             finally
             {
