@@ -63,6 +63,10 @@ namespace Tests
         /// </summary>
         public static void Stop()
         {
+            if (manager == null)
+            {
+                return;
+            }
             ServicesLoader.CloseAll();
             network.Close();
             manager.scheduler.Stop();

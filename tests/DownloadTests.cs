@@ -6,7 +6,6 @@ using BribeRo.datacontracts.subscriptions;
 using BribeRo.serviceinterfaces;
 using ElveRix.packageProcess;
 using ElveRix.subscriptions;
-using QuadaRoNetworkLibrary;
 using QuadaRoNetworkLibrary.EasyLanguage;
 using StrategyNetworkProxy.proxies.subscriptionservice;
 using Xunit;
@@ -20,6 +19,18 @@ namespace Tests
         {
             Item item = ItemSingleton.Instance.getItemByName(itemName);
             return item == null ? (VersionStatus?)null : item.Versions.Single().StatusValue;
+        }
+
+        /// <summary>
+        /// Asks the platform whether its warehouse holds the component (type 2), after emptying it
+        /// of network items when expireAll is set.
+        /// </summary>
+        private static bool InWarehouse(string component, bool expireAll)
+        {
+            string missing;
+            new Services().SynchronizeStrategyNetworkItemsELIS("<ArrayOfComponent><Component><name>" + component
+                + "</name><whType>2</whType></Component></ArrayOfComponent>", out missing, "Components", "whType", "name", expireAll);
+            return missing == "";
         }
 
         [Fact]
@@ -55,18 +66,16 @@ namespace Tests
             BackEnd.MakePackage(451, "Lambda4Component");
             VersionInfo version = BackEnd.Version(451, "Lambda4");
             BackEnd.Network.AddSubscription(new Subscription { Name = "Lambda4", Versions = new[] { version } });
-            string warehouse = Path.Combine(GeneralUtils.GetInstallDirectory(), "Warehouse.xml");
             try
             {
                 BackEnd.NewSession();
                 BackEnd.Until(() => StatusOf("Lambda4") == VersionStatus.Ready, "the download");
-                string missing;
-                new Services().SynchronizeStrategyNetworkItemsELIS("<ArrayOfComponent />", out missing, "Components", "whType", "name", true);
-                Assert.DoesNotContain("Lambda4Component", File.ReadAllText(warehouse));
+                Assert.True(InWarehouse("Lambda4Component", false));
+                Assert.False(InWarehouse("Lambda4Component", true));
 
                 version.Expiration = version.Expiration.AddDays(1);
                 BackEnd.Manager.scheduler.Execute();
-                BackEnd.Until(() => File.ReadAllText(warehouse).Contains("Lambda4Component") && StatusOf("Lambda4") == VersionStatus.Ready,
+                BackEnd.Until(() => InWarehouse("Lambda4Component", false) && StatusOf("Lambda4") == VersionStatus.Ready,
                     "the component imported again");
             }
             finally

@@ -121,25 +121,20 @@ namespace QuadaRoNetworkLibrary.EasyLanguage
         }
 
         /// <summary>
-        /// Records a value on a warehouse component; without overwrite, only where it has none.
-        /// False when the warehouse lacks the component.
+        /// Records a value on a warehouse component; without overwrite, only where it has none. A
+        /// component the warehouse lacks is left alone.
         /// </summary>
-        public bool SetItemProperty(string name, int whType, string property, string value, bool overwrite)
+        public void SetItemProperty(string name, int whType, string property, string value, bool overwrite)
         {
             lock (Warehouse.Lock)
             {
                 XDocument warehouse = Warehouse.Load();
                 XElement component = Warehouse.Find(Warehouse.Table(warehouse, "Components"), "whType", "name", whType.ToString(), name);
-                if (component == null)
-                {
-                    return false;
-                }
-                if (overwrite || component.Attribute(property) == null)
+                if (component != null && (overwrite || component.Attribute(property) == null))
                 {
                     component.SetAttributeValue(property, value);
                     Warehouse.Save(warehouse);
                 }
-                return true;
             }
         }
     }
@@ -148,24 +143,24 @@ namespace QuadaRoNetworkLibrary.EasyLanguage
     {
         internal static readonly object Lock = new object();
 
-        private static string Path
+        private static string FilePath
         {
             get
             {
-                return System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
                     ConfigurationManager.AppSettings["InstallDirectory"], "Warehouse.xml");
             }
         }
 
         internal static XDocument Load()
         {
-            return File.Exists(Path) ? XDocument.Load(Path) : new XDocument(new XElement("Warehouse"));
+            return File.Exists(FilePath) ? XDocument.Load(FilePath) : new XDocument(new XElement("Warehouse"));
         }
 
         internal static void Save(XDocument warehouse)
         {
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path));
-            warehouse.Save(Path);
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+            warehouse.Save(FilePath);
         }
 
         internal static XElement Table(XDocument warehouse, string table)

@@ -15,26 +15,37 @@ namespace BribeRo.commonutils.subscriptions
         private const string STR_Componentsxml = "Components.xml";
 
         /// <summary>
+        /// Subscription passes read the lists while downloads write them.
+        /// </summary>
+        private static object fileLock = new object();
+
+        /// <summary>
         /// The stored list, or an empty one when the version has none yet.
         /// </summary>
         public static List<Component> DeserializeComponents(string directory)
         {
             string path = Path.Combine(directory, STR_Componentsxml);
-            if (!File.Exists(path))
+            lock (fileLock)
             {
-                return new List<Component>();
-            }
-            using (FileStream stream = File.OpenRead(path))
-            {
-                return (List<Component>)new XmlSerializer(typeof(List<Component>)).Deserialize(stream);
+                if (!File.Exists(path))
+                {
+                    return new List<Component>();
+                }
+                using (FileStream stream = File.OpenRead(path))
+                {
+                    return (List<Component>)new XmlSerializer(typeof(List<Component>)).Deserialize(stream);
+                }
             }
         }
 
         public static void SerializeComponents(string directory, List<Component> components)
         {
-            using (FileStream stream = File.Create(Path.Combine(directory, STR_Componentsxml)))
+            lock (fileLock)
             {
-                new XmlSerializer(typeof(List<Component>)).Serialize(stream, components);
+                using (FileStream stream = File.Create(Path.Combine(directory, STR_Componentsxml)))
+                {
+                    new XmlSerializer(typeof(List<Component>)).Serialize(stream, components);
+                }
             }
         }
 
