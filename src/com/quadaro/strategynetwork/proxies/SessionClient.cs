@@ -25,6 +25,7 @@ namespace com.quadaro.strategynetwork.proxies
                 if (!instances.TryGetValue(sessionID, out client))
                 {
                     client = new TClient();
+                    client.Open();
                     instances[sessionID] = client;
                 }
                 return client;
