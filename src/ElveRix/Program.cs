@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using ElveRix.applications;
 using ElveRix.packageProcess;
 
@@ -20,6 +21,9 @@ namespace ElveRix
 
         public static OperationsManager Start()
         {
+            // Each service listener and client session holds a pool thread, and Mono adds threads
+            // slowly past one a core: the Strategy Network calls and event dispatches would wait.
+            ThreadPool.SetMinThreads(32, 32);
             ServicesLoader.Init();
             OperationsManager manager = new OperationsManager();
 
