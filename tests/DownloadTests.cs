@@ -111,6 +111,8 @@ namespace Tests
             {
                 BackEnd.NewSession();
                 BackEnd.Until(() => ItemSingleton.Instance.getItemByName("Theta9").Status == "Downloading", "Downloading");
+                // A pass meanwhile stores a new Theta9, while the download still holds the old one.
+                BackEnd.Manager.scheduler.Execute();
                 BackEnd.Until(() => ItemSingleton.Instance.getItemByName("Theta9").Status == "Extended", "Extended");
                 Assert.Equal(VersionStatus.Extended, StatusOf("Theta9"));
             }

@@ -1895,6 +1895,7 @@ namespace ElveRix.subscriptions
                             }
                         }
 
+                        item = currentItem ?? item;
                         string oldItemStatus = item.Status;
                         string newItemStatus = this.getItemStatus(item.Versions);
 
