@@ -17,6 +17,8 @@ namespace ElveRix
             Console.WriteLine("The back end is running. Press Enter to stop.");
             Console.ReadLine();
             ServicesLoader.CloseAll();
+            // Returning would make Mono abort the pool threads, which at times crashes it (exit 134).
+            Environment.Exit(0);
         }
 
         public static OperationsManager Start()
