@@ -41,6 +41,7 @@ namespace ElveRix.callbacksubscriptions
         NoParameter delpush;
         object lockNotification = new object();
         object pushLock = new object();
+        bool pushAgain;
         #endregion Memebers
         #region Interface
         public SubscriptionQueue(string callbackMethodName)
@@ -89,20 +90,57 @@ namespace ElveRix.callbacksubscriptions
         public void pushNotifications()
         {
 
-            // Starts a push only if none is in flight; the running push drops the delegate when it
-            // ends, so a later call can start another.
-            if (delpush == null)
+            // Starts a push only if none is in flight; a call while one runs makes pushDone start
+            // another when it ends, so a message queued late in that push is not left waiting.
+            lock (lockNotification)
             {
-                delpush = (new NoParameter(_pushNotifications));
-                IAsyncResult ar = delpush.BeginInvoke(new AsyncCallback(this.pushDone), null);
+                if (delpush == null)
+                {
+                    delpush = (new NoParameter(_pushNotifications));
+                    IAsyncResult ar = delpush.BeginInvoke(new AsyncCallback(this.pushDone), delpush);
 
 
+                }
+                else
+                {
+                    pushAgain = true;
+                }
             }
         }
         private void pushDone(IAsyncResult ar)
         {
-            delpush = null;
+            try
+            {
+                ((NoParameter)ar.AsyncState).EndInvoke(ar);
+            }
+            catch (Exception ex)
+            {
+                Log4NetHelper.LogInstance.Error("pushing the queue " + CallbackMethodName + " failed: " + ex.Message, ex);
+            }
+            lock (lockNotification)
+            {
+                delpush = null;
+                if (pushAgain)
+                {
+                    pushAgain = false;
+                    pushNotifications();
+                }
+            }
 
+        }
+
+        /// <summary>
+        /// The client's list, read under lockNotification, which notifyCallbacks adds under; null
+        /// when the client has none.
+        /// </summary>
+        private List<Message> getQueue(string clientID)
+        {
+            lock (lockNotification)
+            {
+                List<Message> lista;
+                internalQueue.TryGetValue(clientID, out lista);
+                return lista;
+            }
         }
         /// <summary>
         /// Holds lockNotification only while gathering state, so new messages can be queued while
@@ -169,14 +207,14 @@ namespace ElveRix.callbacksubscriptions
                 {
                     string clientID = item.Key;
 
-                    if (internalQueue.ContainsKey(clientID))
+                    if (getQueue(clientID) != null)
                     {
                         lock (pushLock)
                         {
-                            if (internalQueue.ContainsKey(clientID))
+                            if (getQueue(clientID) != null)
                             {
                                 itemsFound = true;
-                                var lista = internalQueue[clientID];
+                                var lista = getQueue(clientID);
                                 // Always takes the head and removes it only after a successful
                                 // call, so a failed message stays first in the list.
                                 for (int i = 0; i < lista.Count; i++)
@@ -185,7 +223,7 @@ namespace ElveRix.callbacksubscriptions
                                     try
                                     {
                                         method.Invoke(item.Value, m.Data);
-                                        lock (lista)
+                                        lock (lockNotification)
                                         {
                                             lista.RemoveAt(0);
                                         }
