@@ -100,12 +100,16 @@ namespace ElveRix.packageProcess
                 version.StatusValue.Equals(VersionStatus.ERROR_DOWNLOADING) )
             {
                 ProcessingPackage methodProcessPackage = new ProcessingPackage(ProcessPackage);
+                // The counter is raised under counterLock before the job starts, so Callback, which
+                // lowers it under the same lock, always finds it raised; the completion event fires
+                // when it returns to zero.
+                lock (counterLock)
+                {
+                    counter++;
+                }
                 // The delegate is passed as the async state so Callback can call EndInvoke on that
                 // same delegate.
                 methodProcessPackage.BeginInvoke(sessionID, version, new AsyncCallback(Callback), methodProcessPackage);
-                // The counter is raised here without counterLock, while Callback lowers it under
-                // the lock; the completion event fires when it returns to zero.
-                counter++;
                 Log4NetHelper.LogInstance.DebugFormat("Version: {0}, Counter{1}",version.Name ,counter);
             }
         }
@@ -127,7 +131,10 @@ namespace ElveRix.packageProcess
 
             // Flags from every job in the batch are OR-ed together, so one status change is enough
             // to raise the notification once the batch ends.
-            notificationNedeed |= processNotificationNeeded;
+            lock (counterLock)
+            {
+                notificationNedeed |= processNotificationNeeded;
+            }
             if (counter > 0)
             {
                 lock (counterLock)
