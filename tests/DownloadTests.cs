@@ -115,6 +115,11 @@ namespace Tests
                 BackEnd.Manager.scheduler.Execute();
                 BackEnd.Until(() => ItemSingleton.Instance.getItemByName("Theta9").Status == "Extended", "Extended");
                 Assert.Equal(VersionStatus.Extended, StatusOf("Theta9"));
+
+                version.ReasonStatusID = 4;
+                BackEnd.Manager.scheduler.Execute();
+                BackEnd.Until(() => ItemSingleton.Instance.getItemByName("Theta9").Versions.Single().StatusID == 4
+                    && StatusOf("Theta9") == VersionStatus.Extended, "the new reason status stored");
             }
             finally
             {

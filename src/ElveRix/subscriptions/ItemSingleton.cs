@@ -463,7 +463,9 @@ namespace ElveRix.subscriptions
                             }
                             else
                             {
-                                isUpdated = this.addVersionToMap(versions, currentVersion);
+                                // A new reason status is stored with the fresh version, which is
+                                // also the one reported as updated.
+                                isUpdated = this.addVersionToMap(versions, version);
                             }
 
                             if (isUpdated)
@@ -1951,7 +1953,7 @@ namespace ElveRix.subscriptions
         {
             get
             {
-                if (_mapStatus == null)
+                if (_mapStatus == null && this.getAllStatuses() != null)
                 {
                     List<Status> statuses = new List<Status>(this.getAllStatuses());
 
