@@ -17,7 +17,9 @@ namespace Tests
         public void PackageInfoIsStoredAndReadBackWhenTheNetworkIsDown()
         {
             BackEnd.Network.AddSubscription(new Subscription { Name = "Iota5", Versions = new[] { BackEnd.Version(551, "Iota5") } });
-            IPackageInfoServer client = BackEnd.Connect<IPackageInfoServer>(new Callbacks());
+            Callbacks callbacks = new Callbacks();
+            IPackageInfoServer client = BackEnd.Connect<IPackageInfoServer>(callbacks);
+            client.Subscribe("info-client");
             try
             {
                 int sessionID = BackEnd.NewSession();
@@ -32,6 +34,12 @@ namespace Tests
                 {
                     ItemSingleton.setNewSubscriptions(sessionID);
                     Assert.Equal(information, client.ObtainMissingInformation("info", sessionID));
+
+                    // A session with no stored copy gets an error, not empty information.
+                    BackEnd.NewSession();
+                    client.Request("lost");
+                    BackEnd.Until(() => callbacks.Has("Error lost"), "the error callback");
+                    Assert.False(callbacks.Has("Info lost"));
                 }
                 finally
                 {

@@ -174,7 +174,10 @@ namespace BribeRo.serviceinterfaces.packageinfo
                 // The dictionary indexer throws for a session with no entry; this is caught below
                 // and turned into an empty array, so a never-cached session reads as empty, not
                 // null, and only a session cleared by a session change reads as null.
-                return this.missingInformations[sessionID];
+                lock (missingInformations)
+                {
+                    return this.missingInformations[sessionID];
+                }
             }
             catch (Exception e)
             {
@@ -200,7 +203,11 @@ namespace BribeRo.serviceinterfaces.packageinfo
 
         private void setMissingInformation(int sessionID, byte[] info)
         {
-            missingInformations[sessionID] = info;
+            // Locked like the read, since the session change sets it on another thread.
+            lock (missingInformations)
+            {
+                missingInformations[sessionID] = info;
+            }
         }
 
         /// <summary>
@@ -465,7 +472,7 @@ namespace BribeRo.serviceinterfaces.packageinfo
         {
             RequestInfo synch = null;
             synch = new RequestInfo(request);
-            synch.BeginInvoke(sessionID, uniqueID, new AsyncCallback(this.Callback), null);  
+            synch.BeginInvoke(sessionID, uniqueID, new AsyncCallback(this.Callback), synch);  
              
         }
 
@@ -492,6 +499,8 @@ namespace BribeRo.serviceinterfaces.packageinfo
                     { 
                         information = new byte[0];
                         Logger.Error("Error ObtainMissingInformation", e1);
+                        // Passed on, so subscribers get the error and not empty information.
+                        throw;
                     }
 
                     // Results for a session that is no longer the last one are dropped, so
@@ -550,11 +559,19 @@ namespace BribeRo.serviceinterfaces.packageinfo
         }
 
         /// <summary>
-        /// Completion handler for Request; it only logs and never calls EndInvoke, so exceptions
-        /// from the request body do not reach the caller.
+        /// Completion handler for Request; it ends the call and logs an exception from the request
+        /// body, which does not reach the caller.
         /// </summary>
         public void Callback(IAsyncResult ar)
         {
+            try
+            {
+                ((RequestInfo)ar.AsyncState).EndInvoke(ar);
+            }
+            catch (Exception e)
+            {
+                Logger.Error("Error requesting package info", e);
+            }
             Logger.Debug("the request for package info has finished");			                
         }
       
