@@ -288,7 +288,7 @@ namespace ElveRix
                 }
                 catch (Exception ex1)
                 {
-                    Log4NetHelper.LogInstance.Error("Error notifying user of error", ex);
+                    Log4NetHelper.LogInstance.Error("Error notifying user of error", ex1);
 
                 }
                 // Also cleared here because an exception can be thrown before the inner finally is
