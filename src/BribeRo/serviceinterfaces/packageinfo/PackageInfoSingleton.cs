@@ -497,7 +497,6 @@ namespace BribeRo.serviceinterfaces.packageinfo
                     }
                     catch (Exception e1)
                     { 
-                        information = new byte[0];
                         Logger.Error("Error ObtainMissingInformation", e1);
                         // Passed on, so subscribers get the error and not empty information.
                         throw;
