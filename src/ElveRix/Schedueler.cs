@@ -319,52 +319,31 @@ namespace ElveRix
         /// </summary>
         private bool requestSubscription(int sessionID)
         {
-		    bool lockWasTaken = false; 
-            var temp = _requestSubscription; 
-            try 
-            { 
-                System.Threading.Monitor.Enter(temp, ref lockWasTaken); 
+            lock (_requestSubscription)
+            {
                 return _requestSubscription.Contains(sessionID);
-            } 
-            finally 
-            { 
-                if (lockWasTaken) System.Threading.Monitor.Exit(temp); 
             }
         }
 
         private void setRequestSubscription(int sessionID)
         {
-		    bool lockWasTaken = false; 
-            var temp = _requestSubscription; 
-            try 
-            { 
-                System.Threading.Monitor.Enter(temp, ref lockWasTaken); 
+            lock (_requestSubscription)
+            {
                 if (!_requestSubscription.Contains(sessionID))
                 {
                     _requestSubscription.Add(sessionID);
                 }
-            } 
-            finally 
-            { 
-                if (lockWasTaken) System.Threading.Monitor.Exit(temp); 
             }
         }
 
         private void resetRequestSubscription(int sessionID)
         {
-		    bool lockWasTaken = false; 
-            var temp = _requestSubscription; 
-            try 
-            { 
-                System.Threading.Monitor.Enter(temp, ref lockWasTaken); 
+            lock (_requestSubscription)
+            {
                 if (_requestSubscription.Contains(sessionID))
                 {
                     _requestSubscription.Remove(sessionID);
                 }
-            } 
-            finally 
-            { 
-                if (lockWasTaken) System.Threading.Monitor.Exit(temp); 
             }
         }
 

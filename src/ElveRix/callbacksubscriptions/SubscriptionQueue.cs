@@ -280,11 +280,8 @@ namespace ElveRix.callbacksubscriptions
                     // is over 5 minutes old, or at once if empty.
                     DateTime minor5Min = moment.AddMinutes(-5);
 
-                    bool hasLock = false;
-                    try
+                    lock (lockNotification)
                     {
-
-                        Monitor.Enter(lockNotification, ref hasLock);
                         // Starts with every queued client and removes the subscribed ones, leaving
                         // only queues whose client has gone.
                         var subscribedClientQueues = new List<string>(internalQueue.Keys);
@@ -324,12 +321,6 @@ namespace ElveRix.callbacksubscriptions
 
 
 
-                    }
-                    finally
-                    {
-
-                        if (hasLock)
-                            Monitor.Exit(lockNotification);
                     }
 
                 }
