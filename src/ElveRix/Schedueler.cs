@@ -26,7 +26,7 @@ namespace ElveRix
         public event UserPromptError OnUserPromptError;
 
         public delegate void SubscriptionEvent();
-        public delegate void SusbcriptionsResponseDelegate();
+        public delegate void SubscriptionsResponseDelegate();
 
         public event SubscriptionEvent OnSubscriptionReceived;
         public event SubscriptionEvent OnSubscriptionError;

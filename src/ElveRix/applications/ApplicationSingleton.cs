@@ -70,7 +70,7 @@ namespace ElveRix.applications
         private static void InitAllServers()
         { 
                 //initialize strategy server
-                var temp = subscriptions.ItemSingleton.Instance; 
+                var items = subscriptions.ItemSingleton.Instance; 
 
                 //initialize package Info for AgenServer
                 var packInfo = BribeRo.serviceinterfaces.packageinfo.PackageInfoSingleton.Instance;
@@ -154,8 +154,8 @@ namespace ElveRix.applications
                 do
                 {
                     prevHandler = handler;
-                    var newHander = (OnFeedStatusChanged)Delegate.Combine(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref OnFeedStatusChangedEvent, newHander, prevHandler);
+                    var newHandler = (OnFeedStatusChanged)Delegate.Combine(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref OnFeedStatusChangedEvent, newHandler, prevHandler);
                 } while (handler != prevHandler);
             }
             remove
@@ -165,8 +165,8 @@ namespace ElveRix.applications
                 do
                 {
                     prevHandler = handler;
-                    var newHander = (OnFeedStatusChanged)Delegate.Remove(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref OnFeedStatusChangedEvent, newHander, prevHandler);
+                    var newHandler = (OnFeedStatusChanged)Delegate.Remove(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref OnFeedStatusChangedEvent, newHandler, prevHandler);
                 } while (handler != prevHandler);
             }
         }
@@ -251,8 +251,8 @@ namespace ElveRix.applications
                 do
                 {
                     prevHandler = handler;
-                    var newHander = (delOnApplicationClosing)Delegate.Combine(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref OnApplicationClosing, newHander, prevHandler);
+                    var newHandler = (delOnApplicationClosing)Delegate.Combine(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref OnApplicationClosing, newHandler, prevHandler);
                 } while (handler != prevHandler);
             }
             remove
@@ -262,8 +262,8 @@ namespace ElveRix.applications
                 do
                 {
                     prevHandler = handler;
-                    var newHander = (delOnApplicationClosing)Delegate.Remove(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref OnApplicationClosing, newHander, prevHandler);
+                    var newHandler = (delOnApplicationClosing)Delegate.Remove(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref OnApplicationClosing, newHandler, prevHandler);
                 } while (handler != prevHandler);
             }
         }
@@ -318,8 +318,8 @@ namespace ElveRix.applications
                 do
                 {
                     prevHandler = handler;
-                    var newHander = (OnSessionChanged)Delegate.Combine(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref OnSessionChangedEvent, newHander, prevHandler);
+                    var newHandler = (OnSessionChanged)Delegate.Combine(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref OnSessionChangedEvent, newHandler, prevHandler);
                 } while (handler != prevHandler);
             }
             remove
@@ -329,8 +329,8 @@ namespace ElveRix.applications
                 do
                 {
                     prevHandler = handler;
-                    var newHander = (OnSessionChanged)Delegate.Remove(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref OnSessionChangedEvent, newHander, prevHandler);
+                    var newHandler = (OnSessionChanged)Delegate.Remove(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref OnSessionChangedEvent, newHandler, prevHandler);
                 } while (handler != prevHandler);
             }
         }
@@ -422,8 +422,8 @@ namespace ElveRix.applications
                 do
                 {
                     prevHandler = handler;
-                    var newHander = (OnSubscriptionsProcessed)Delegate.Combine(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref OnSubscriptionsProcessedEvent, newHander, prevHandler);
+                    var newHandler = (OnSubscriptionsProcessed)Delegate.Combine(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref OnSubscriptionsProcessedEvent, newHandler, prevHandler);
                 } while (handler != prevHandler);
             }
             remove
@@ -433,8 +433,8 @@ namespace ElveRix.applications
                 do
                 {
                     prevHandler = handler;
-                    var newHander = (OnSubscriptionsProcessed)Delegate.Remove(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref OnSubscriptionsProcessedEvent, newHander, prevHandler);
+                    var newHandler = (OnSubscriptionsProcessed)Delegate.Remove(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref OnSubscriptionsProcessedEvent, newHandler, prevHandler);
                 } while (handler != prevHandler);
             }
         }
@@ -504,8 +504,8 @@ namespace ElveRix.applications
                 do
                 {
                     prevHandler = handler;
-                    var newHander = (delShowDashboard)Delegate.Combine(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref OnShowDashboardEvent, newHander, prevHandler);
+                    var newHandler = (delShowDashboard)Delegate.Combine(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref OnShowDashboardEvent, newHandler, prevHandler);
                 } while (handler != prevHandler);
             }
             remove
@@ -515,8 +515,8 @@ namespace ElveRix.applications
                 do
                 {
                     prevHandler = handler;
-                    var newHander = (delShowDashboard)Delegate.Remove(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref OnShowDashboardEvent, newHander, prevHandler);
+                    var newHandler = (delShowDashboard)Delegate.Remove(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref OnShowDashboardEvent, newHandler, prevHandler);
                 } while (handler != prevHandler);
             }
         }
@@ -558,8 +558,8 @@ namespace ElveRix.applications
                 do
                 {
                     prevHandler = handler;
-                    var newHander = (delShowFreeTrialsEnvNotAllowWarning)Delegate.Combine(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref OnShowFreeTrialsEnvNotAllowWarningEvent, newHander, prevHandler);
+                    var newHandler = (delShowFreeTrialsEnvNotAllowWarning)Delegate.Combine(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref OnShowFreeTrialsEnvNotAllowWarningEvent, newHandler, prevHandler);
                 } while (handler != prevHandler);
             }
             remove
@@ -569,8 +569,8 @@ namespace ElveRix.applications
                 do
                 {
                     prevHandler = handler;
-                    var newHander = (delShowFreeTrialsEnvNotAllowWarning)Delegate.Remove(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref OnShowFreeTrialsEnvNotAllowWarningEvent, newHander, prevHandler);
+                    var newHandler = (delShowFreeTrialsEnvNotAllowWarning)Delegate.Remove(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref OnShowFreeTrialsEnvNotAllowWarningEvent, newHandler, prevHandler);
                 } while (handler != prevHandler);
             }
         }
@@ -584,8 +584,8 @@ namespace ElveRix.applications
                 do
                 {
                     prevHandler = handler;
-                    var newHander = (delShowFreeTrialEndingWarning)Delegate.Combine(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref OnShowFreeTrialEndingWarningEvent, newHander, prevHandler);
+                    var newHandler = (delShowFreeTrialEndingWarning)Delegate.Combine(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref OnShowFreeTrialEndingWarningEvent, newHandler, prevHandler);
                 } while (handler != prevHandler);
             }
             remove
@@ -595,8 +595,8 @@ namespace ElveRix.applications
                 do
                 {
                     prevHandler = handler;
-                    var newHander = (delShowFreeTrialEndingWarning)Delegate.Remove(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref OnShowFreeTrialEndingWarningEvent, newHander, prevHandler);
+                    var newHandler = (delShowFreeTrialEndingWarning)Delegate.Remove(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref OnShowFreeTrialEndingWarningEvent, newHandler, prevHandler);
                 } while (handler != prevHandler);
             }
         }

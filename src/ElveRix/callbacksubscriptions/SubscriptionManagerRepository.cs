@@ -95,12 +95,12 @@ namespace ElveRix.callbacksubscriptions
                         callbacks[clientId]=callback;
                     }
 
-                    OperationContext clientCOntext = OperationContext.Current;
+                    OperationContext clientContext = OperationContext.Current;
                     // New handlers are attached on every call, including when a client
                     // resubscribes on the same channel. They only log and do not remove the
                     // callback.
-                    clientCOntext.Channel.Faulted += new System.EventHandler(Channel_Faulted);
-                    clientCOntext.Channel.Closed += new System.EventHandler(Channel_Closed);
+                    clientContext.Channel.Faulted += new System.EventHandler(Channel_Faulted);
+                    clientContext.Channel.Closed += new System.EventHandler(Channel_Closed);
                 }
             }
             catch (Exception e)

@@ -284,16 +284,16 @@ namespace ElveRix.callbacksubscriptions
                     {
                         // Starts with every queued client and removes the subscribed ones, leaving
                         // only queues whose client has gone.
-                        var subscribedClientQueues = new List<string>(internalQueue.Keys);
+                        var unsubscribedClientQueues = new List<string>(internalQueue.Keys);
                         foreach (var item in subscriptions)
                         {
                             string clientID = item.Key;
                             if (internalQueue.ContainsKey(clientID))
                             {
-                                subscribedClientQueues.Remove(clientID);
+                                unsubscribedClientQueues.Remove(clientID);
                             }
                         }
-                        foreach (var item in subscribedClientQueues)
+                        foreach (var item in unsubscribedClientQueues)
                         {
                             string clientID = item;
 

@@ -53,7 +53,7 @@ namespace ElveRix.packageProcess
                             // Handlers are wired inside the lock, so they are attached at most
                             // once, when the instance is first created.
                             instance.VersionDownloadAdded += new ItemSingleton.VersionDownload(m_Instance.VersionAdded);
-                            instance.VersionDowloadRemoved += new ItemSingleton.VersionDownload(m_Instance.VersionRemoved);
+                            instance.VersionDownloadRemoved += new ItemSingleton.VersionDownload(m_Instance.VersionRemoved);
                             instance.VersionDownloadUpdated += new ItemSingleton.VersionDownload(m_Instance.VersionUpdated);
                             
                             ApplicationSingleton.Instance.SessionChanged += new ApplicationSingleton.OnSessionChanged(m_Instance.Instance_SessionChanged);
@@ -68,7 +68,7 @@ namespace ElveRix.packageProcess
         }
 
         private static int counter = 0;
-        private static bool notificationNedeed=false;
+        private static bool notificationNeeded=false;
         private int lastSessionID = -1;
         private object counterLock = new object();
         private object lockImport = new object();
@@ -115,11 +115,11 @@ namespace ElveRix.packageProcess
         }
 
         public delegate void delDownloadCompleted();
-        private delDownloadCompleted v;
+        private delDownloadCompleted OnDownloadCompletedEvent;
         public event delDownloadCompleted OnDownloadCompleted
         {
-            add { v += value; }
-            remove { v -= value; }
+            add { OnDownloadCompletedEvent += value; }
+            remove { OnDownloadCompletedEvent -= value; }
         }
 
         public void Callback(IAsyncResult ar)
@@ -133,7 +133,7 @@ namespace ElveRix.packageProcess
             // to raise the notification once the batch ends.
             lock (counterLock)
             {
-                notificationNedeed |= processNotificationNeeded;
+                notificationNeeded |= processNotificationNeeded;
             }
             if (counter > 0)
             {
@@ -146,10 +146,10 @@ namespace ElveRix.packageProcess
                         // Subscribers are notified and the workarea is marked ready only when the
                         // last pending job finishes and at least one status changed. The flag is
                         // cleared so the next batch begins fresh.
-                        if (counter == 0 && notificationNedeed && v!=null)
+                        if (counter == 0 && notificationNeeded && OnDownloadCompletedEvent!=null)
                         {
-                            notificationNedeed = false;
-                            v();
+                            notificationNeeded = false;
+                            OnDownloadCompletedEvent();
                             ItemSingleton.Instance.SetELWorkareaReady();
                             Log4NetHelper.LogInstance.Info("the request for download has finished");
                         }
@@ -493,9 +493,9 @@ namespace ElveRix.packageProcess
         }
         public  static string GetSampleWorkspaceFullPath(Strategy version)
         {
-            string ts11Dir = Path.Combine(GeneralUtils.GetInstallDirectory(), "MyWork");
+            string myWorkDirectory = Path.Combine(GeneralUtils.GetInstallDirectory(), "MyWork");
             string sampleWorkspaceName = GetSampleWorkspaceName(version) + ".tsw";
-            string sampleWorkspaceFullPath = Path.Combine(ts11Dir, sampleWorkspaceName);
+            string sampleWorkspaceFullPath = Path.Combine(myWorkDirectory, sampleWorkspaceName);
             return sampleWorkspaceFullPath;
         }
         
@@ -523,11 +523,11 @@ namespace ElveRix.packageProcess
 
             try
             {
-                string ts11_MyWorkDir = Path.Combine(GeneralUtils.GetInstallDirectory(), "MyWork");
+                string myWorkDirectory = Path.Combine(GeneralUtils.GetInstallDirectory(), "MyWork");
 
-                if (!Directory.Exists(ts11_MyWorkDir))
+                if (!Directory.Exists(myWorkDirectory))
                 {
-                    Directory.CreateDirectory(ts11_MyWorkDir);
+                    Directory.CreateDirectory(myWorkDirectory);
                 }
 
                 string sampleWorkspacePath = PackageDownloader.GetSampleWorkspaceFullPath(version);
@@ -556,7 +556,7 @@ namespace ElveRix.packageProcess
                     {
                         string mhtSrc = mhtFiles[0];
                         string mhtName = Path.GetFileName(mhtSrc);
-                        string mhtDest = Path.Combine(ts11_MyWorkDir, mhtName);
+                        string mhtDest = Path.Combine(myWorkDirectory, mhtName);
                         if (!File.Exists(mhtDest))
                         {
                             File.Copy(mhtSrc, mhtDest);

@@ -942,9 +942,9 @@ namespace ElveRix.subscriptions
                     allNewItems.Add(item.Name, item);
                 }
 
-                var towRemoveItems = currentItems.Where(oI => !allNewItems.ContainsKey(oI.Key));
+                var toRemoveItems = currentItems.Where(oI => !allNewItems.ContainsKey(oI.Key));
 
-                foreach (var missingItem in towRemoveItems)
+                foreach (var missingItem in toRemoveItems)
                 {
                     Log4NetHelper.LogInstance.DebugFormat("Item {0} to be removed", missingItem.Value.Name);
                     removedItems.Add(missingItem.Value);
@@ -1134,13 +1134,13 @@ namespace ElveRix.subscriptions
 
                 MemoryStream memoryStream = new MemoryStream();
                 XmlTextWriter writer = new XmlTextWriter(memoryStream, System.Text.Encoding.ASCII);
-                string activeLanguaje = null;
+                string xmlMissingComponents = null;
 
                 // Only the ExpireAll marker is set here. The out argument of the call below
                 // overwrites it with the missing-component XML.
                 if (expireAll)
                 {
-                    activeLanguaje = "ExpireAll";
+                    xmlMissingComponents = "ExpireAll";
                 }
 
                 try
@@ -1162,11 +1162,11 @@ namespace ElveRix.subscriptions
                     elServices = new Services();
 
                     elServices.SynchronizeStrategyNetworkItemsELIS(xmlComponents,
-                        out activeLanguaje, "Components", "whType", "name", expireAll);
+                        out xmlMissingComponents, "Components", "whType", "name", expireAll);
 
                 }
 
-                missingComponents = SynchronizeELMissingComponents(sessionID, items, activeLanguaje);
+                missingComponents = SynchronizeELMissingComponents(sessionID, items, xmlMissingComponents);
 
             }
             catch (Exception ex)
@@ -1407,7 +1407,7 @@ namespace ElveRix.subscriptions
         /// the session is checked again, and the work stops quietly once the user has switched
         /// session.
         /// </summary>
-        private void SusbcriptionsResponseHandler(int sessionID, List<AssociatedProduct> associatedProducts)
+        private void SubscriptionsResponseHandler(int sessionID, List<AssociatedProduct> associatedProducts)
         {
             try
             {
@@ -1582,7 +1582,7 @@ namespace ElveRix.subscriptions
                                     int tries = 0;
                                     Boolean keepOn = false;
 
-                                    Action<StrategyNetworkProxy.proxies.subscriptionservice.Subscription> tmpAction = null;
+                                    Action<StrategyNetworkProxy.proxies.subscriptionservice.Subscription> addSubscription = null;
 
                                     // keepOn becomes true only when both the subscription call and
                                     // the trial call succeed. With maxTries at 1 there is exactly
@@ -1599,9 +1599,9 @@ namespace ElveRix.subscriptions
                                             // The delegate is built once and reused on retries.
                                             // associatedProducts itself is not cleared between
                                             // attempts.
-                                            if (tmpAction == null)
+                                            if (addSubscription == null)
                                             {
-                                                tmpAction = delegate(StrategyNetworkProxy.proxies.subscriptionservice.Subscription c)
+                                                addSubscription = delegate(StrategyNetworkProxy.proxies.subscriptionservice.Subscription c)
                                                 {
                                                     // Paid subscriptions are tagged InTrial with EndDate
                                                     // MinValue. Only products tagged OutOfTrial get a
@@ -1620,7 +1620,7 @@ namespace ElveRix.subscriptions
                                                 };
                                             }
 
-                                            subs.ForEach(tmpAction);
+                                            subs.ForEach(addSubscription);
 
                                             keepOn = true;
 
@@ -1638,13 +1638,13 @@ namespace ElveRix.subscriptions
 
                                                 StrategyNetworkProxy.proxies.trialservice.Trial[] trials = this.getTrials(sessionID);
 
-                                                List<AssociatedProduct> tmpList = new List<AssociatedProduct>();
+                                                List<AssociatedProduct> trialProducts = new List<AssociatedProduct>();
 
                                                 trials.ToList().ForEach
                                                     (
                                                         delegate(StrategyNetworkProxy.proxies.trialservice.Trial c)
                                                         {
-                                                            tmpList.Add
+                                                            trialProducts.Add
                                                             (
                                                                 new AssociatedProduct()
                                                                 {
@@ -1662,7 +1662,7 @@ namespace ElveRix.subscriptions
                                                 // AssociatedProduct. A trial is only dropped here if
                                                 // that equality treats it as the same product
                                                 // already taken from the subscriptions.
-                                                var tmpList2 = tmpList.Except(associatedProducts);
+                                                var tmpList2 = trialProducts.Except(associatedProducts);
 
                                                 associatedProducts.AddRange(tmpList2);
                                             
@@ -1727,11 +1727,11 @@ namespace ElveRix.subscriptions
 
                                         if (!newSubscriptions(sessionID))
                                         {
-                                            var counter =
+                                            var keptSubscriptionIds =
                                                                 newloadSubscriptionIds.Where(newloaded => loadedSubscriptionIds.Contains(newloaded));
 
 
-                                            if (counter.Count() != loadedSubscriptionIds.Count)
+                                            if (keptSubscriptionIds.Count() != loadedSubscriptionIds.Count)
                                             {
                                                 setNewSubscriptions(sessionID);
                                             }
@@ -1751,7 +1751,7 @@ namespace ElveRix.subscriptions
                                         {
                                             if (sessionID.Equals(getLastSessionID()))
                                             {
-                                                this.SusbcriptionsResponseHandler(sessionID, associatedProducts);
+                                                this.SubscriptionsResponseHandler(sessionID, associatedProducts);
                                             }
                                             else{
                                                 return;
@@ -2465,7 +2465,7 @@ namespace ElveRix.subscriptions
             }
         }
 
-        public event VersionDownload VersionDowloadRemoved
+        public event VersionDownload VersionDownloadRemoved
         {
             add
             {

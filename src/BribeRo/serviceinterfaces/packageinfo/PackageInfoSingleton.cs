@@ -32,25 +32,25 @@ namespace BribeRo.serviceinterfaces.packageinfo
                 // Lock-free subscribe: the combined delegate is published only if the field still
                 // holds the value it was built from; otherwise the loop retries with the newer
                 // value.
-                delRequestInfo d = _OnRequestInfo;
-                delRequestInfo x;
+                delRequestInfo handler = _OnRequestInfo;
+                delRequestInfo prevHandler;
                 do
                 {
-                    x = d;
-                    delRequestInfo y = (delRequestInfo)Delegate.Combine(x, value);
-                    d = System.Threading.Interlocked.CompareExchange<delRequestInfo>(ref _OnRequestInfo, y, x);
-                } while (d != x);
+                    prevHandler = handler;
+                    delRequestInfo newHandler = (delRequestInfo)Delegate.Combine(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange<delRequestInfo>(ref _OnRequestInfo, newHandler, prevHandler);
+                } while (handler != prevHandler);
             } 
             remove
             {
-                delRequestInfo d = _OnRequestInfo;
-                delRequestInfo x;
+                delRequestInfo handler = _OnRequestInfo;
+                delRequestInfo prevHandler;
                 do
                 {
-                    x = d;
-                    delRequestInfo y = (delRequestInfo)Delegate.Remove(x, value);
-                    d = System.Threading.Interlocked.CompareExchange<delRequestInfo>(ref _OnRequestInfo, y, x);
-                } while (d != x);
+                    prevHandler = handler;
+                    delRequestInfo newHandler = (delRequestInfo)Delegate.Remove(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange<delRequestInfo>(ref _OnRequestInfo, newHandler, prevHandler);
+                } while (handler != prevHandler);
             }
         }
 
@@ -59,25 +59,25 @@ namespace BribeRo.serviceinterfaces.packageinfo
         {
             add
             {
-                delReceivedInfo d = _OnReceivedInfo;
-                delReceivedInfo x;
+                delReceivedInfo handler = _OnReceivedInfo;
+                delReceivedInfo prevHandler;
                 do
                 {
-                    x = d;
-                    delReceivedInfo y = (delReceivedInfo)Delegate.Combine(x, value);
-                    d = System.Threading.Interlocked.CompareExchange<delReceivedInfo>(ref _OnReceivedInfo, y, x);
-                } while (d != x);
+                    prevHandler = handler;
+                    delReceivedInfo newHandler = (delReceivedInfo)Delegate.Combine(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange<delReceivedInfo>(ref _OnReceivedInfo, newHandler, prevHandler);
+                } while (handler != prevHandler);
             }
             remove
             {
-                delReceivedInfo d = _OnReceivedInfo;
-                delReceivedInfo x;
+                delReceivedInfo handler = _OnReceivedInfo;
+                delReceivedInfo prevHandler;
                 do
                 {
-                    x = d;
-                    delReceivedInfo y = (delReceivedInfo)Delegate.Remove(x, value);
-                    d = System.Threading.Interlocked.CompareExchange<delReceivedInfo>(ref _OnReceivedInfo, y, x);
-                } while (d != x);
+                    prevHandler = handler;
+                    delReceivedInfo newHandler = (delReceivedInfo)Delegate.Remove(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange<delReceivedInfo>(ref _OnReceivedInfo, newHandler, prevHandler);
+                } while (handler != prevHandler);
             }
         }
 
@@ -86,25 +86,25 @@ namespace BribeRo.serviceinterfaces.packageinfo
         {
             add
             {
-                delReceivedError d = _OnReceivedError;
-                delReceivedError x;
+                delReceivedError handler = _OnReceivedError;
+                delReceivedError prevHandler;
                 do
                 {
-                    x = d;
-                    delReceivedError y = (delReceivedError)Delegate.Combine(x, value);
-                    d = System.Threading.Interlocked.CompareExchange<delReceivedError>(ref _OnReceivedError, y, x);
-                } while (d != x);
+                    prevHandler = handler;
+                    delReceivedError newHandler = (delReceivedError)Delegate.Combine(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange<delReceivedError>(ref _OnReceivedError, newHandler, prevHandler);
+                } while (handler != prevHandler);
             }
             remove
             {
-                delReceivedError d = _OnReceivedError;
-                delReceivedError x;
+                delReceivedError handler = _OnReceivedError;
+                delReceivedError prevHandler;
                 do
                 {
-                    x = d;
-                    delReceivedError y = (delReceivedError)Delegate.Remove(x, value);
-                    d = System.Threading.Interlocked.CompareExchange<delReceivedError>(ref _OnReceivedError, y, x);
-                } while (d != x);
+                    prevHandler = handler;
+                    delReceivedError newHandler = (delReceivedError)Delegate.Remove(prevHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange<delReceivedError>(ref _OnReceivedError, newHandler, prevHandler);
+                } while (handler != prevHandler);
             }
         }
 
@@ -143,7 +143,7 @@ namespace BribeRo.serviceinterfaces.packageinfo
         /// <summary>
         /// Identifier of last session
         /// </summary>
-        private int lastSesssionID = -1;
+        private int lastSessionID = -1;
 
         /// <summary>
         /// Number of requests currently being processed
@@ -151,14 +151,14 @@ namespace BribeRo.serviceinterfaces.packageinfo
         private int activeRequests;
 
         private int getLastSessionID() {
-            return lastSesssionID;
+            return lastSessionID;
         }
 
         private void Instance_SessionChanged(int newID)
         {
             // The session id is stored before the cache entry is set to null, so that the next
             // ObtainMissingInformation call for this session sees null and fetches again.
-            lastSesssionID = newID;
+            lastSessionID = newID;
             setMissingInformation(newID, null);
         }
 
