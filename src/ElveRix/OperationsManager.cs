@@ -3,6 +3,7 @@ using com.quadaro.commons;
 using BribeRo.serviceinterfaces;
 using BribeRo;
 using System.Threading;
+using QuadaRoNetworkLibrary;
 
 namespace ElveRix
 {
@@ -68,7 +69,7 @@ namespace ElveRix
         {
             // Only feed status 0 is acted on. After a 500 ms pause it restarts the scheduler for
             // the current session, exactly as a session change would.
-            if (feedStatus == 0)
+            if (feedStatus == FeedStatus.Online)
             {
                 System.Threading.Thread.Sleep(500);
                 Log4NetHelper.LogInstance.InfoFormat("Feed Status changed on the operation manager, feedStatus:{0} ", feedStatus);

@@ -188,7 +188,7 @@ namespace ElveRix
         /// </summary>
         private void GetStatusReasonsList()
         {
-            var statusReasons = subscriptions.ItemSingleton.Instance.getAllStatuses();
+            subscriptions.ItemSingleton.Instance.getAllStatuses();
             
             needToUpdateStatusReasonsDefinitions = false;
         }

@@ -96,8 +96,8 @@ namespace ElveRix.callbacksubscriptions
             {
                 if (delpush == null)
                 {
-                    delpush = (new NoParameter(_pushNotifications));
-                    IAsyncResult ar = delpush.BeginInvoke(new AsyncCallback(this.pushDone), delpush);
+                    delpush = new NoParameter(_pushNotifications);
+                    delpush.BeginInvoke(new AsyncCallback(this.pushDone), delpush);
 
 
                 }

@@ -290,7 +290,6 @@ namespace ElveRix.packageProcess
             {
                 try
                 {
-                    DownloadKey id;
                     PackageRequest request = new PackageRequest();
                     request.StrategyID = strategyID;
                     request.ELVersion = ApplicationSingleton.Instance.getELVersion();
@@ -320,7 +319,7 @@ namespace ElveRix.packageProcess
                         }
                     }
 
-                    id = PackageServiceClient.getInstance(sessionID).startDownloadingPackage(request);
+                    DownloadKey id = PackageServiceClient.getInstance(sessionID).startDownloadingPackage(request);
                     Guid GUID = id.UUID;
 
                     // Gives the server a moment to prepare the file before the first poll.
@@ -342,8 +341,7 @@ namespace ElveRix.packageProcess
                         {
                             Log4NetHelper.LogInstance.Warn(e.Message);
                             item = null;
-                            int millisecondsTimeout = (int)e.Detail.WaitForNextAttempt.TotalMilliseconds;
-                            Thread.Sleep(millisecondsTimeout);
+                            Thread.Sleep((int)e.Detail.WaitForNextAttempt.TotalMilliseconds);
                         }
                         catch (Exception ee)
                         {
@@ -711,9 +709,8 @@ namespace ElveRix.packageProcess
 
                             foreach (string component in components)
                             {
-                                Import.ImportResult result = null;
                                 //Always import
-                                result = importer.ImportELIS(Path.GetFullPath(component), false);
+                                Import.ImportResult result = importer.ImportELIS(Path.GetFullPath(component), false);
 
                                 if (result.Success)
                                 {

@@ -604,9 +604,7 @@ namespace ElveRix.subscriptions
 
             // Returns the server reason status, except that null and 1 both map to 0. Zero is what
             // getVersionStatus treats as a plain Ready version.
-            if (versionInfo.ReasonStatusID != null &&
-                versionInfo.ReasonStatusID != null &&
-                !(versionInfo.ReasonStatusID == 1 && versionInfo.ReasonStatusID != null))
+            if (versionInfo.ReasonStatusID != null && versionInfo.ReasonStatusID != 1)
             {
                 result = (int)versionInfo.ReasonStatusID;
             }
@@ -795,8 +793,7 @@ namespace ElveRix.subscriptions
 
             string path = Path.Combine(DirectoryUtil.GetTargetRoot("Session"), STR_Statustrk);
 
-            object reads;
-            reads = container;
+            object reads = container;
             ElveRix.utils.PersistanceUtility.readObject(ref reads, path);
             container = reads as StatusContainer;
 
@@ -819,7 +816,7 @@ namespace ElveRix.subscriptions
                 {
                     try
                     {
-                        ReasonStatus[] reasonStatuses = ((StrategyNetworkReasonStatusServiceClient)client).getAllReasonStatuses();
+                        ReasonStatus[] reasonStatuses = client.getAllReasonStatuses();
 
                         result = new Status[reasonStatuses.Length];
 
@@ -1064,8 +1061,7 @@ namespace ElveRix.subscriptions
 
             CacheContainer container = new CacheContainer();
 
-            Object reads;
-            reads = container;
+            Object reads = container;
             ElveRix.utils.PersistanceUtility.readObject(ref reads, path);
             container = reads as CacheContainer;
 
@@ -1429,7 +1425,7 @@ namespace ElveRix.subscriptions
                                newItems, updatedItems, removedItems,
                                newVersions, updatedVersions, deletedVersions);
 
-                        Item[] itemMapArray = (new List<Item>(itemMap.Values)).ToArray();
+                        Item[] itemMapArray = itemMap.Values.ToArray();
 
                         // Folders of items no longer in the list are deleted before components are
                         // synchronized. The synchronization then only sees the directories of live
@@ -1662,9 +1658,7 @@ namespace ElveRix.subscriptions
                                                 // AssociatedProduct. A trial is only dropped here if
                                                 // that equality treats it as the same product
                                                 // already taken from the subscriptions.
-                                                var tmpList2 = trialProducts.Except(associatedProducts);
-
-                                                associatedProducts.AddRange(tmpList2);
+                                                associatedProducts.AddRange(trialProducts.Except(associatedProducts));
                                             
                                             }
                                             catch (Exception ex)
@@ -1823,9 +1817,7 @@ namespace ElveRix.subscriptions
             }
             else
             {
-                string strMessage = "no refreshing for subscriptions since the user is offline";
-
-                Log4NetHelper.LogInstance.Warn(strMessage);
+                Log4NetHelper.LogInstance.Warn("no refreshing for subscriptions since the user is offline");
             }
 
         }
@@ -2758,9 +2750,7 @@ namespace ElveRix.subscriptions
 
         private void FireVersionRemoved(int sessionID, Item item, Strategy version)
         {
-            ItemSingleton.VersionDownload tmpHandler;
-
-            tmpHandler = new ItemSingleton.VersionDownload(this._FireVersionRemoved);
+            ItemSingleton.VersionDownload tmpHandler = new ItemSingleton.VersionDownload(this._FireVersionRemoved);
 
             tmpHandler.BeginInvoke(sessionID, item, version, null, null);
         }

@@ -217,8 +217,7 @@ namespace BribeRo.serviceinterfaces.packageinfo
         public byte[] ObtainMissingInformation(string uniqueID, int sessionID)
         {
             Logger.InfoFormat("Obtaining additional information for {0}.", sessionID);
-            byte[] result = null;
-            result = getMissingInformation(sessionID);
+            byte[] result = getMissingInformation(sessionID);
             if (sessionID > 0) { 
                 // The check is repeated inside the lock so that callers that queued behind a
                 // running request reuse its result instead of calling the service again.
@@ -470,8 +469,7 @@ namespace BribeRo.serviceinterfaces.packageinfo
         /// </summary>
         public void Request(int sessionID, string uniqueID)
         {
-            RequestInfo synch = null;
-            synch = new RequestInfo(request);
+            RequestInfo synch = new RequestInfo(request);
             synch.BeginInvoke(sessionID, uniqueID, new AsyncCallback(this.Callback), synch);  
              
         }

@@ -10,9 +10,12 @@ namespace com.quadaro.strategynetwork.proxies.reasonstatusservice
         ReasonStatus[] getAllReasonStatuses();
     }
 
-    public class StrategyNetworkReasonStatusServiceClient : ClientBase<IReasonStatusService>, IReasonStatusService
+    /// <summary>
+    /// The client that callers create and dispose for each use.
+    /// </summary>
+    public class ReasonStatusServiceClient : ClientBase<IReasonStatusService>, IReasonStatusService
     {
-        public StrategyNetworkReasonStatusServiceClient() : base("ReasonStatusService")
+        public ReasonStatusServiceClient() : base("ReasonStatusService")
         {
         }
 
@@ -20,12 +23,5 @@ namespace com.quadaro.strategynetwork.proxies.reasonstatusservice
         {
             return Channel.getAllReasonStatuses();
         }
-    }
-
-    /// <summary>
-    /// The client that callers create and dispose for each use.
-    /// </summary>
-    public class ReasonStatusServiceClient : StrategyNetworkReasonStatusServiceClient
-    {
     }
 }
