@@ -457,14 +457,10 @@ namespace ElveRix.subscriptions
 
                                 isUpdated = this.addVersionToMap(versions, version);
                             }
-                            else if (!currentVersion.Association.Equals(version.Association))
-                            {
-                                isUpdated = this.addVersionToMap(versions, version);
-                            }
                             else
                             {
-                                // A new reason status is stored with the fresh version, which is
-                                // also the one reported as updated.
+                                // A new reason status is stored with the fresh version, whatever
+                                // the association, and that version is the one reported as updated.
                                 isUpdated = this.addVersionToMap(versions, version);
                             }
 
